@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
 
-using XfCommandLib;
-using FensaZa.General;
 using FensaZa.UsbDevice;
 using System.Diagnostics;
 using System.Windows.Threading;
