@@ -712,6 +712,31 @@ namespace FensaZa.Dfu
             else FileVersion = version;
         }
 
+        /// <summary>
+        /// Keeps the device's memory mapping of alternate 0 in devMapping, which filters the images
+        /// of every operation. The mapping stays allocated by the library, as pSectors points into it.
+        /// </summary>
+        private unsafe void readDriverProperties()
+        {
+            DfuNative.MAPPING* mapping = null;
+            uint nbAlternates;
+            DfuNative.DfuPrtError err = DfuNative.STDFUPRT_CreateMappingFromDevice(devicePath, ref mapping, out nbAlternates);
+            if (err == DfuNative.DfuPrtError.NOERROR)
+            {
+                for (uint i = 0; i < nbAlternates; i++)
+                {
+                    // only alternate 0 is managed
+                    if (mapping[i].nAlternate == 0)
+                    {
+                        devMapping = mapping[i];
+                        break;
+                    }
+                }
+            }
+            else
+                Log.Error("Error {0} calling STDFUPRT_CreateMappingFromDevice", err);
+        }
+
         #region Utils
         /// <summary>
         /// Decodes UTF-16 and splits on NUL, turning a multi-string registry value into separate

@@ -146,6 +146,14 @@ namespace FensaZa.Dfu
             public IntPtr Data;
         }
 
+        /// <summary>
+        /// The last argument of STDFUFILES_FilterImageForOperation; eNone keeps leading 0xFF data.
+        /// </summary>
+        public enum FilterFlags
+        {
+            eNone = 0
+        }
+
         [DllImport("StDfuFiles.dll", SetLastError = true)]
         public static extern DfuFilesError STDFUFILES_OpenExistingDFUFile(string pPathFile, out IntPtr phFile, out UInt16 pVid, out UInt16 pPid, out UInt16 pBcd, out byte pNbImages);
 
@@ -197,6 +205,11 @@ namespace FensaZa.Dfu
             UPLOAD = 2,
             ERASE = 3,
             UPGRADE = 4,
+            // The names DfuDevice uses for the same operations: erase before the upgrade, read
+            // back the device's image to verify it, leave DFU mode.
+            ERASE_SECTOR = ERASE,
+            VERIFY = UPLOAD,
+            LEAVE = RETURN,
         }
 
         /// <summary>
