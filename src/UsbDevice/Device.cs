@@ -601,10 +601,10 @@ namespace FensaZa.UsbDevice
                                 {
                                     Command cmd = cmds.Peek();
 
-                                    // Only a Ready head is written. While it is Pending it blocks
-                                    // the queue until its reply arrives or it times out, so at
-                                    // most one command is in flight.
-                                    if (cmd.Status == Command.CmdStatus.Ready)
+                                    // Only an Idle head, not yet sent, is written. While it is
+                                    // Pending it blocks the queue until its reply arrives or it
+                                    // times out, so at most one command is in flight.
+                                    if (cmd.Status == Command.CmdStatus.Idle)
                                     {
                                         byte[] cmdBytes = cmd.Buffer;
                                         serial.Write(cmdBytes, 0, cmdBytes.Length);
