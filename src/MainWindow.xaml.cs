@@ -19,10 +19,8 @@ namespace FensaZa
     /// </summary>
     public partial class MainWindow : Window
     {
-        private App app;
         private Device device;
         private DfuDevice dfuDevice;
-        private CtrlTrace ctrlTrace;
         private CtrlCustomCmd ctrlCustomCmd;
         /// <summary>
         /// Set while the port thread stops, so that the record starts once it reports Idle.
@@ -32,13 +30,13 @@ namespace FensaZa
         public MainWindow()
         {
             InitializeComponent();
-            app = Application.Current as App;
+            App app = Application.Current as App;
 
             // ST's virtual COM port
             device = new Device("0483", "5740");
             dfuDevice = new DfuDevice();
 
-            ctrlTrace = new CtrlTrace(device);
+            CtrlTrace ctrlTrace = new CtrlTrace(device);
             traceHost.Content = ctrlTrace;
             Log.TraceControl = ctrlTrace;
 
