@@ -42,6 +42,8 @@ namespace FensaZa
                     pbuff++;
                 }
                 source = wb;
+                // The whole back buffer was rewritten, so all of it is copied to the front buffer.
+                wb.AddDirtyRect(new Int32Rect(0, 0, wb.PixelWidth, wb.PixelHeight));
                 wb.Unlock();
             }
             return source;
