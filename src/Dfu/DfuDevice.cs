@@ -151,6 +151,7 @@ namespace FensaZa.Dfu
                             }
                         }
                     }
+                    UsbNotification.SetupDiDestroyDeviceInfoList(info);
                 }
                 else
                 {
@@ -413,7 +414,8 @@ namespace FensaZa.Dfu
                 {
                     err = DfuNative.STDFUPRT_GetOperationStatus(operationCode, ref ctx);
                     // Any status other than 0x12340000 ends the running operation: it is stopped,
-                    // its images are released and the timer is stopped.
+                    // its images are released, the timer is stopped and, unless it was the LEAVE
+                    // that resets the device, the failure is reported.
                     if (ctx.ErrorCode != 0x12340000)
                     {
                         Thread.Sleep(300);
@@ -443,6 +445,8 @@ namespace FensaZa.Dfu
                             operationCode = 0;
                             stopTimer();
                             Log.Error("Error {0} in operation status context", ctx.ErrorCode);
+                            if (ctx.Operation != (short)DfuNative.Operation.LEAVE && EventResult != null)
+                                EventResult(ResultType.SystemError, string.Format("{0:X8}", ctx.ErrorCode));
                         }
                     }
                     else
@@ -476,22 +480,28 @@ namespace FensaZa.Dfu
                             else if (ctx.Operation == (short)DfuNative.Operation.UPGRADE)
                             {
                                 Log.Info("Upgrade finished");
-                                // Cleared first so the finished upgrade is not polled again;
-                                // LaunchVerify stores a new handle and destroys bufferedImage. The
-                                // timer is still enabled, so the startTimer call there does
+                                // Stopped and cleared first so the finished upgrade is not polled
+                                // again; LaunchVerify stores a new handle and destroys bufferedImage.
+                                // The timer is still enabled, so the startTimer call there does
                                 // nothing.
+                                err = DfuNative.STDFUPRT_StopOperation(operationCode, ref ctx);
                                 operationCode = 0;
                                 LaunchVerify();
                             }
                             else if (ctx.Operation == (short)DfuNative.Operation.VERIFY)
                             {
                                 Log.Info("Upload finished");
+                                err = DfuNative.STDFUPRT_StopOperation(operationCode, ref ctx);
                                 operationCode = 0;
                                 // Polling stops here. LeaveDfuMode below starts the timer again
                                 // for the LEAVE phase.
                                 stopTimer();
 
                                 bool diff = verify(ctx);
+                                // Both the read-back image and the file copy are compared now.
+                                DfuNative.STDFUFILES_DestroyImage(ref ctx.hImage);
+                                DfuNative.STDFUFILES_DestroyImage(ref bufferedImage);
+                                bufferedImage = IntPtr.Zero;
                                 if (!diff)
                                 {
                                     reportInfo(Properties.Resources.msgVerifyOK, false);
@@ -595,6 +605,7 @@ namespace FensaZa.Dfu
                             }
                             else
                             {
+                                if (handle1.IsAllocated) handle1.Free();
                                 reportInfo(Properties.Resources.msgErrReadingImageFromFile, true);
                                 Log.Error("Error {0} calling STDFUFILES_GetImageElement", err);
                             }
