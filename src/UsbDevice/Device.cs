@@ -45,7 +45,7 @@ namespace FensaZa.UsbDevice
         public string ComPort { get { return comPort; } }
         public string DriverDescrName { get { return driverDescr; } }
         /// <summary>
-        /// True from thread start to thread end, not only while raw data flows.
+        /// True from Start to thread end, not only while raw data flows.
         /// </summary>
         public bool IsUploading { get { return isRunning; } }
         public string PathRecord { set { pathRecord = value; } }
@@ -219,6 +219,10 @@ namespace FensaZa.UsbDevice
                 // The queue is cleared before the thread starts, so commands added before Start
                 // are dropped.
                 cmds.Clear();
+                // Set here, not in the thread, so a second Start is refused at once and a Stop
+                // that comes before the thread runs is kept.
+                isRunning = true;
+                stopUpload = false;
                 uploadThread = new Thread(portThread);
                 uploadThread.IsBackground = true;
                 uploadThread.Name = "DeviceThread";
@@ -232,7 +236,7 @@ namespace FensaZa.UsbDevice
         /// </summary>
         public void Stop() { stopUpload = true; }
 
-        public void AddCommand(Command cmd) { cmds.Enqueue(cmd); }
+        public void AddCommand(Command cmd) { lock (cmds) cmds.Enqueue(cmd); }
 
 
         // ------------------------------
@@ -372,19 +376,22 @@ namespace FensaZa.UsbDevice
             for (int i = 0; i < buffer.Length; i++)
             {
                 // trace is a member, so a trace text opened in one read continues from index 0 of
-                // the next read until the suffix arrives.
+                // the next read until the suffix arrives; the text read so far waits in traceHead.
                 if (buffer[i] == tracePrefix)
                 {
                     trace = true;
                     startStr = i + 1;
+                    traceHead = "";
                 }
                 else if (buffer[i] == traceSuffix && trace)
                 {
                     // Text runs from the byte after the prefix to the byte before the suffix. For
                     // example, a prefix at 4 and a suffix at 8 give the three bytes 5 to 7.
                     stopStr = i - 1;
+                    sbTrace.Append(traceHead);
+                    traceHead = "";
 
-                    if (startStr < stopStr)
+                    if (startStr <= stopStr)
                     {
                         sbTrace.Append(Encoding.ASCII.GetString(buffer, startStr, stopStr - startStr + 1));
                     }
@@ -412,7 +419,8 @@ namespace FensaZa.UsbDevice
 
                         if (cmds.Count > 0)
                         {
-                            Command cmd = cmds.Peek();
+                            Command cmd;
+                            lock (cmds) cmd = cmds.Peek();
 
                             // A reply is matched only against the head of the queue, by type and
                             // Pending status. The command is removed whatever error code came
@@ -421,7 +429,7 @@ namespace FensaZa.UsbDevice
                             {
                                 // Special handling for ModeChange commands
                                 checkModeChange(cmd, errorCode);
-                                cmds.Dequeue();
+                                lock (cmds) cmds.Dequeue();
                             }
                         }
 
@@ -438,6 +446,11 @@ namespace FensaZa.UsbDevice
                 }
             }
 
+            if (trace)
+            {
+                traceHead += Encoding.ASCII.GetString(buffer, startStr, buffer.Length - startStr);
+            }
+
             if (sbTrace.Length > 0)
             {
                 handleTraceInfo(sbTrace.ToString());
@@ -450,14 +463,15 @@ namespace FensaZa.UsbDevice
         {
             if (cmds.Count > 0)
             {
-                Command cmd = cmds.Peek();
+                Command cmd;
+                lock (cmds) cmd = cmds.Peek();
                 // Only the head is checked, and only once it is Pending, so a command waiting to
                 // be sent never times out. Wall-clock time is used.
                 TimeSpan ts = DateTime.Now - cmd.Issued;
 
                 if (cmd.Status == Command.CmdStatus.Pending && ts.TotalMilliseconds > cmdTimeOut)
                 {
-                    cmds.Dequeue();
+                    lock (cmds) cmds.Dequeue();
                     logError(ErrorCode.NoResponseFromDevice, null);
                 }
             }
@@ -535,9 +549,6 @@ namespace FensaZa.UsbDevice
         {
             Log.Info("Upload thread started");
 
-            isRunning = true;
-            stopUpload = false;
-
             int totCnt = 0;
             SerialPortIo serial = null;
             bool writeToFile = false;
@@ -599,7 +610,8 @@ namespace FensaZa.UsbDevice
                                 // write to serial port
                                 if (cmds.Count > 0)
                                 {
-                                    Command cmd = cmds.Peek();
+                                    Command cmd;
+                                    lock (cmds) cmd = cmds.Peek();
 
                                     // Only an Idle head, not yet sent, is written. While it is
                                     // Pending it blocks the queue until its reply arrives or it
@@ -654,6 +666,8 @@ namespace FensaZa.UsbDevice
 
                                     byte[] buffer = new byte[cnt];
                                     cnt = serial.Read(buffer, 0, cnt);
+                                    // Read may return fewer bytes than asked for.
+                                    Array.Resize(ref buffer, cnt);
 
                                     // Everything read is written unfiltered, so a recording also
                                     // holds the XF header and any trace text or replies received
@@ -692,7 +706,7 @@ namespace FensaZa.UsbDevice
                                         // Make sure "UploadXF" command is removed from command queue
                                         if (cmds.Count > 0)
                                         {
-                                            cmds.Dequeue();
+                                            lock (cmds) cmds.Dequeue();
                                         }
                                     }
 
@@ -733,8 +747,9 @@ namespace FensaZa.UsbDevice
                             logError(ErrorCode.UnexpectedError, ex);
 
                             // The loop keeps running after an error and retries after 500 ms.
-                            // serial stays set, so the same port object is reused.
-                            isConnected = serial.IsOpen;
+                            // serial stays set, so the same port object is reused; when the port
+                            // could not be opened, it stays null and is created again.
+                            isConnected = serial != null && serial.IsOpen;
                             Thread.Sleep(cmdTimeOut);
                         }
 
@@ -815,6 +830,10 @@ namespace FensaZa.UsbDevice
         /// Kept across reads so a trace split between two reads is joined.
         /// </summary>
         private bool trace;
+        /// <summary>
+        /// The text of an open trace read before its suffix arrived.
+        /// </summary>
+        private string traceHead = "";
 
         public enum Mode { Idle, Factory, DolbyCert, Record, Dfu }
 
