@@ -272,6 +272,7 @@ namespace FensaZa.UsbDevice
                                     // 0x01/0x00 used by bass management.
                                     cmdBuf.AddRange(new byte[] { 0, (byte)Type, (byte)dolbyOption, (byte)pos, mute ? (byte)0xFF : (byte)0x00 });
                                 }
+                                else throw new Exception(string.Format("Illegal parameters for option {0} of command {1}", dolbyOption, Type));
                                 break;
 
                             case DolbyOption.LevelTrim:
@@ -289,7 +290,7 @@ namespace FensaZa.UsbDevice
                                 break;
                         }
                     }
-                    else throw new Exception(string.Format("Illegal parameter {0} for Dolby certification mode", parameters[1].GetType()));
+                    else throw new Exception(string.Format("Illegal parameter {0} for Dolby certification mode", parameters.Length > 0 ? parameters[0]?.GetType() : null));
                     break;
 
                 case CmdType.Custom:
@@ -306,9 +307,9 @@ namespace FensaZa.UsbDevice
                             // matched against it. An empty array leaves the type as Custom.
                             if (cmdBuf.Count > 1) Type = (CmdType)cmdBuf[1];
                         }
-                        else Log.Warning("Illegal parameter list for custom command");                   
+                        else throw new Exception("Illegal parameter list for custom command");
                     }
-                    else Log.Warning("Parameterless command");
+                    else throw new Exception("Parameterless command");
                     break;
 
                 default:
