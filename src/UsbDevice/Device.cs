@@ -446,7 +446,8 @@ namespace FensaZa.UsbDevice
                 }
             }
 
-            if (trace)
+            // Only the device's own output carries over; a request sent meanwhile is no part of it.
+            if (trace && traceType == CtrlTrace.TraceItem.TraceType.CmdReply)
             {
                 traceHead += Encoding.ASCII.GetString(buffer, startStr, buffer.Length - startStr);
             }
