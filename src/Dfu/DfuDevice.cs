@@ -226,7 +226,7 @@ namespace FensaZa.Dfu
                 DfuNative.DFUThreadContext DfuContext = new DfuNative.DFUThreadContext();
                 DfuContext.szDevLink = devicePath;
                 DfuContext.DfuGUID = dfuGuid;
-                DfuContext.Operation = (short)DfuNative.Operation.ERASE_SECTOR;
+                DfuContext.Operation = (short)DfuNative.Operation.ERASE;
                 DfuContext.bDontSendFFTransfersForUpgrade = 0;
 
                 if (string.IsNullOrEmpty(dfuFileName))
@@ -248,7 +248,7 @@ namespace FensaZa.Dfu
                 if (bufferedImage != IntPtr.Zero)
                     DfuNative.STDFUFILES_DestroyImage(ref bufferedImage);
 
-                // The copy is taken before dfuImage is filtered for ERASE_SECTOR below, so each
+                // The copy is taken before dfuImage is filtered for ERASE below, so each
                 // handle is filtered for its own operation. dfuImage drives the erase;
                 // bufferedImage is kept for the UPGRADE that timer_Tick launches once the erase
                 // reaches 100%.
@@ -262,7 +262,7 @@ namespace FensaZa.Dfu
                 }
 
                 // read the protected areas 
-                DfuNative.STDFUFILES_FilterImageForOperation(dfuImage, ref devMapping, (uint)DfuNative.Operation.ERASE_SECTOR, (int)DfuNative.FilterFlags.eNone);
+                DfuNative.STDFUFILES_FilterImageForOperation(dfuImage, ref devMapping, (uint)DfuNative.Operation.ERASE, (int)DfuNative.FilterFlags.eNone);
                 DfuContext.hImage = dfuImage;
 
                 startTime = DateTime.Now;
@@ -294,7 +294,7 @@ namespace FensaZa.Dfu
                 DfuNative.DFUThreadContext DfuContext = new DfuNative.DFUThreadContext();
                 DfuContext.szDevLink = devicePath;
                 DfuContext.DfuGUID = dfuGuid;
-                DfuContext.Operation = (short)DfuNative.Operation.VERIFY;
+                DfuContext.Operation = (short)DfuNative.Operation.UPLOAD;
                 
                 if (string.IsNullOrEmpty(dfuFileName))
                 {
@@ -318,8 +318,8 @@ namespace FensaZa.Dfu
                     DfuNative.STDFUFILES_DestroyImage(ref bufferedImage);
 
                 // We want the image programmed in the device in the response buffer so we need to filter
-                DfuNative.STDFUFILES_FilterImageForOperation(dfuImage, ref devMapping, (uint)DfuNative.Operation.VERIFY, (int)DfuNative.FilterFlags.eNone);
-                // After VERIFY, the elements of dfuImage hold the data read back from the device.
+                DfuNative.STDFUFILES_FilterImageForOperation(dfuImage, ref devMapping, (uint)DfuNative.Operation.UPLOAD, (int)DfuNative.FilterFlags.eNone);
+                // After the UPLOAD, the elements of dfuImage hold the data read back from the device.
                 DfuContext.hImage = dfuImage;
 
                 // The copy is taken after filtering, so the file copy and the image the device is
@@ -350,13 +350,13 @@ namespace FensaZa.Dfu
                 DfuNative.DFUThreadContext DfuContext = new DfuNative.DFUThreadContext();
                 DfuContext.szDevLink = devicePath;
                 DfuContext.DfuGUID = dfuGuid;
-                DfuContext.Operation = (short)DfuNative.Operation.LEAVE;
+                DfuContext.Operation = (short)DfuNative.Operation.RETURN;
 
-                // The LEAVE operation gets an image built from the device mapping, not from the
+                // The RETURN operation gets an image built from the device mapping, not from the
                 // file.
                 DfuNative.STDFUFILES_CreateImageFromMapping(out dfuImage, ref devMapping);
                 DfuNative.STDFUFILES_SetImageName(dfuImage, "Internal Flash");
-                DfuNative.STDFUFILES_FilterImageForOperation(dfuImage, ref devMapping, (uint)DfuNative.Operation.LEAVE, (int)DfuNative.FilterFlags.eNone);
+                DfuNative.STDFUFILES_FilterImageForOperation(dfuImage, ref devMapping, (uint)DfuNative.Operation.RETURN, (int)DfuNative.FilterFlags.eNone);
                 DfuContext.hImage = dfuImage;
 
                 startTime = DateTime.Now;
@@ -414,7 +414,7 @@ namespace FensaZa.Dfu
                 {
                     err = DfuNative.STDFUPRT_GetOperationStatus(operationCode, ref ctx);
                     // Any status other than 0x12340000 ends the running operation: it is stopped,
-                    // its images are released, the timer is stopped and, unless it was the LEAVE
+                    // its images are released, the timer is stopped and, unless it was the RETURN
                     // that resets the device, the failure is reported.
                     if (ctx.ErrorCode != 0x12340000)
                     {
@@ -427,7 +427,7 @@ namespace FensaZa.Dfu
                         if (ctx.Operation == (short)DfuNative.Operation.UPGRADE)
                             bufferedImage = IntPtr.Zero;
                         
-                        if (ctx.Operation == (short)DfuNative.Operation.VERIFY)
+                        if (ctx.Operation == (short)DfuNative.Operation.UPLOAD)
                         {
                             if (bufferedImage != IntPtr.Zero)
                             {
@@ -436,7 +436,7 @@ namespace FensaZa.Dfu
                             }
                         }
                         
-                        // For VERIFY this is the read-back image; the file copy in bufferedImage
+                        // For UPLOAD this is the read-back image; the file copy in bufferedImage
                         // was freed separately above.
                         DfuNative.STDFUFILES_DestroyImage(ref ctx.hImage);
                         operationCode = 0;
@@ -445,7 +445,7 @@ namespace FensaZa.Dfu
                             operationCode = 0;
                             stopTimer();
                             Log.Error("Error {0} in operation status context", ctx.ErrorCode);
-                            if (ctx.Operation != (short)DfuNative.Operation.LEAVE && EventResult != null)
+                            if (ctx.Operation != (short)DfuNative.Operation.RETURN && EventResult != null)
                                 EventResult(ResultType.SystemError, string.Format("{0:X8}", ctx.ErrorCode));
                         }
                     }
@@ -454,11 +454,11 @@ namespace FensaZa.Dfu
                         if (EventProgress != null)
                             EventProgress((DfuNative.Operation)ctx.Operation, ctx.Percent);
 
-                        // Phases chain on completion: ERASE_SECTOR, then UPGRADE, then VERIFY,
-                        // then LEAVE. All of them reuse the one running timer.
+                        // Phases chain on completion: ERASE, then UPGRADE, then UPLOAD to verify,
+                        // then RETURN to leave DFU mode. All of them reuse the one running timer.
                         if (ctx.Percent == 100)
                         {
-                            if (ctx.Operation == (short)DfuNative.Operation.ERASE_SECTOR)
+                            if (ctx.Operation == (short)DfuNative.Operation.ERASE)
                             {
                                 Log.Info("Erase finished");
                                 // Now upgrade
@@ -488,13 +488,13 @@ namespace FensaZa.Dfu
                                 operationCode = 0;
                                 LaunchVerify();
                             }
-                            else if (ctx.Operation == (short)DfuNative.Operation.VERIFY)
+                            else if (ctx.Operation == (short)DfuNative.Operation.UPLOAD)
                             {
                                 Log.Info("Upload finished");
                                 err = DfuNative.STDFUPRT_StopOperation(operationCode, ref ctx);
                                 operationCode = 0;
                                 // Polling stops here. LeaveDfuMode below starts the timer again
-                                // for the LEAVE phase.
+                                // for the RETURN phase.
                                 stopTimer();
 
                                 bool diff = verify(ctx);
@@ -510,7 +510,7 @@ namespace FensaZa.Dfu
                                     // "UF Bootloader before V1.2 is resetting itself when leaving dfu mode"
                                     if (EventResult != null)
                                         EventResult(ResultType.Ok);
-                                    // Listeners are told of success before the LEAVE operation is
+                                    // Listeners are told of success before the RETURN operation is
                                     // launched.
                                     LeaveDfuMode();
                                 }
@@ -520,7 +520,7 @@ namespace FensaZa.Dfu
                                         EventResult(ResultType.VerifyFailed);
                                 }
                             }
-                            else if (ctx.Operation == (short)DfuNative.Operation.LEAVE)
+                            else if (ctx.Operation == (short)DfuNative.Operation.RETURN)
                             {
                                 Log.Info("DFU mode left");
                                 operationCode = 0;

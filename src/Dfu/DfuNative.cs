@@ -205,11 +205,6 @@ namespace FensaZa.Dfu
             UPLOAD = 2,
             ERASE = 3,
             UPGRADE = 4,
-            // The names DfuDevice uses for the same operations: erase before the upgrade, read
-            // back the device's image to verify it, leave DFU mode.
-            ERASE_SECTOR = ERASE,
-            VERIFY = UPLOAD,
-            LEAVE = RETURN,
         }
 
         /// <summary>
