@@ -114,7 +114,7 @@ namespace FensaZa.Dfu
                                 // returned by each read limits decoding to what that read wrote.
                                 byte[] buffer = new byte[253];
                                 uint viaRegOut;
-                                if (UsbNotification.SetupDiGetDeviceRegistryProperty(info, ref info_data, UsbNotification.SPDRP_DEVICEDESC, out viaRegOut, buffer, 253, out nBytes))
+                                if (UsbNotification.SetupDiGetDeviceRegistryProperty(info, ref info_data, UsbNotification.SPDRP_DEVICEDESC, out viaRegOut, buffer, (uint)buffer.Length, out nBytes))
                                 {
                                     string[] work = extractStrings(buffer, (int)nBytes);
                                     if (work.Length > 0)
@@ -126,7 +126,7 @@ namespace FensaZa.Dfu
                                 else
                                     Log.Warning("Unable to retrieve device description");
                                 
-                                if (UsbNotification.SetupDiGetDeviceRegistryProperty(info, ref info_data, UsbNotification.SPDRP_HARDWAREID, out viaRegOut, buffer, 253, out nBytes))
+                                if (UsbNotification.SetupDiGetDeviceRegistryProperty(info, ref info_data, UsbNotification.SPDRP_HARDWAREID, out viaRegOut, buffer, (uint)buffer.Length, out nBytes))
                                 {
                                     string[] work = extractStrings(buffer, (int)nBytes);
                                     foreach (string hardware in work)
@@ -413,10 +413,10 @@ namespace FensaZa.Dfu
                 if (operationCode != 0)
                 {
                     err = DfuNative.STDFUPRT_GetOperationStatus(operationCode, ref ctx);
-                    // Any status other than 0x12340000 ends the running operation: it is stopped,
+                    // Any status other than NOERROR ends the running operation: it is stopped,
                     // its images are released, the timer is stopped and, unless it was the RETURN
                     // that resets the device, the failure is reported.
-                    if (ctx.ErrorCode != 0x12340000)
+                    if (ctx.ErrorCode != (uint)DfuNative.DfuPrtError.NOERROR)
                     {
                         Thread.Sleep(300);
                         
@@ -440,7 +440,7 @@ namespace FensaZa.Dfu
                         // was freed separately above.
                         DfuNative.STDFUFILES_DestroyImage(ref ctx.hImage);
                         operationCode = 0;
-                        if (ctx.ErrorCode != 0x12340000)
+                        if (ctx.ErrorCode != (uint)DfuNative.DfuPrtError.NOERROR)
                         {
                             operationCode = 0;
                             stopTimer();

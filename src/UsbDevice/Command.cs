@@ -177,7 +177,7 @@ namespace FensaZa.UsbDevice
 
             // In a rejected reply, byte 3 carries the error code. Otherwise the code stays
             // NoError.
-            if (buffer[pos + 2] == 0xFF) errCode = (ErrorCode)buffer[pos + 3];
+            if (buffer[pos + 2] == (byte)Result.Rejected) errCode = (ErrorCode)buffer[pos + 3];
 
             return cmdType;
         }
