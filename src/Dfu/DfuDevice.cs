@@ -113,23 +113,23 @@ namespace FensaZa.Dfu
                                 // Both registry reads reuse this 253-byte buffer. The nBytes
                                 // returned by each read limits decoding to what that read wrote.
                                 byte[] buffer = new byte[253];
-                                uint viaRegOut;
-                                if (UsbNotification.SetupDiGetDeviceRegistryProperty(info, ref info_data, UsbNotification.SPDRP_DEVICEDESC, out viaRegOut, buffer, (uint)buffer.Length, out nBytes))
+                                uint regDataType;
+                                if (UsbNotification.SetupDiGetDeviceRegistryProperty(info, ref info_data, UsbNotification.SPDRP_DEVICEDESC, out regDataType, buffer, (uint)buffer.Length, out nBytes))
                                 {
-                                    string[] work = extractStrings(buffer, (int)nBytes);
-                                    if (work.Length > 0)
+                                    string[] descriptions = extractStrings(buffer, (int)nBytes);
+                                    if (descriptions.Length > 0)
                                     {
-                                        description = work[0];
+                                        description = descriptions[0];
                                         Log.Info("DFU Description: {0}", description);
                                     }
                                 }
                                 else
                                     Log.Warning("Unable to retrieve device description");
                                 
-                                if (UsbNotification.SetupDiGetDeviceRegistryProperty(info, ref info_data, UsbNotification.SPDRP_HARDWAREID, out viaRegOut, buffer, (uint)buffer.Length, out nBytes))
+                                if (UsbNotification.SetupDiGetDeviceRegistryProperty(info, ref info_data, UsbNotification.SPDRP_HARDWAREID, out regDataType, buffer, (uint)buffer.Length, out nBytes))
                                 {
-                                    string[] work = extractStrings(buffer, (int)nBytes);
-                                    foreach (string hardware in work)
+                                    string[] hardwareIds = extractStrings(buffer, (int)nBytes);
+                                    foreach (string hardware in hardwareIds)
                                     {
                                         int revIndex = hardware.IndexOf("REV_");
                                         if (revIndex >= 0)
@@ -538,28 +538,28 @@ namespace FensaZa.Dfu
 
         private bool verify(DfuNative.DFUThreadContext context)
         {
-            GCHandle handle1 = new GCHandle();
-            GCHandle handle2 = new GCHandle();
+            GCHandle deviceDataHandle = new GCHandle();
+            GCHandle fileDataHandle = new GCHandle();
             bool diff = true;
             bool mismatch = false;
             try
             {
-                uint nbLoop = 0;
+                uint nbElements = 0;
 
-                DfuNative.DfuFilesError err = DfuNative.STDFUFILES_GetImageNbElement(context.hImage, ref nbLoop);
+                DfuNative.DfuFilesError err = DfuNative.STDFUFILES_GetImageNbElement(context.hImage, ref nbElements);
                 if (err == DfuNative.DfuFilesError.NOERROR)
                 {
-                    for (uint i = 0; i < nbLoop; i++)
+                    for (uint i = 0; i < nbElements; i++)
                     {
                         DfuNative.DFUIMAGEELEMENT imgElement = new DfuNative.DFUIMAGEELEMENT();
                         DfuNative.DFUIMAGEELEMENT bufElement = new DfuNative.DFUIMAGEELEMENT();
                         err = DfuNative.STDFUFILES_GetImageElement(context.hImage, i, ref imgElement);
                         if (err == DfuNative.DfuFilesError.NOERROR)
                         {
-                            var data1 = new Byte[imgElement.dwDataLength];
+                            var deviceData = new Byte[imgElement.dwDataLength];
 
-                            handle1 = GCHandle.Alloc(data1, GCHandleType.Pinned);
-                            imgElement.Data = Marshal.UnsafeAddrOfPinnedArrayElement(data1, 0);
+                            deviceDataHandle = GCHandle.Alloc(deviceData, GCHandleType.Pinned);
+                            imgElement.Data = Marshal.UnsafeAddrOfPinnedArrayElement(deviceData, 0);
 
                             // The first call only filled dwDataLength; this second call has the
                             // buffer attached. The array is pinned because the native side writes
@@ -567,9 +567,9 @@ namespace FensaZa.Dfu
                             err = DfuNative.STDFUFILES_GetImageElement(context.hImage, i, ref imgElement);
                             if (err == DfuNative.DfuFilesError.NOERROR)
                             {
-                                var data2 = new Byte[imgElement.dwDataLength];
-                                handle2 = GCHandle.Alloc(data2, GCHandleType.Pinned);
-                                bufElement.Data = Marshal.UnsafeAddrOfPinnedArrayElement(data2, 0);
+                                var fileData = new Byte[imgElement.dwDataLength];
+                                fileDataHandle = GCHandle.Alloc(fileData, GCHandleType.Pinned);
+                                bufElement.Data = Marshal.UnsafeAddrOfPinnedArrayElement(fileData, 0);
 
                                 // The file copy is read into a buffer sized from the device
                                 // element, so both arrays have the same length and index j
@@ -582,9 +582,9 @@ namespace FensaZa.Dfu
 
                                     for (int j = 0; j < imgElement.dwDataLength; j++)
                                     {
-                                        if (data2[j] != data1[j])
+                                        if (fileData[j] != deviceData[j])
                                         {
-                                            Log.Error("Difference found at address {0:X8}, File:{1:X2}, Device:{2:X2}", j, data2[j], data1[j]);
+                                            Log.Error("Difference found at address {0:X8}, File:{1:X2}, Device:{2:X2}", j, fileData[j], deviceData[j]);
                                             diff = true;
                                             mismatch = true;
                                             break;
@@ -600,12 +600,12 @@ namespace FensaZa.Dfu
                                 // Handles are freed per element so pins do not pile up over the
                                 // loop. Free clears the local handle, so the finally block never
                                 // frees it twice.
-                                if (handle1.IsAllocated) handle1.Free();
-                                if (handle2.IsAllocated) handle2.Free();
+                                if (deviceDataHandle.IsAllocated) deviceDataHandle.Free();
+                                if (fileDataHandle.IsAllocated) fileDataHandle.Free();
                             }
                             else
                             {
-                                if (handle1.IsAllocated) handle1.Free();
+                                if (deviceDataHandle.IsAllocated) deviceDataHandle.Free();
                                 reportInfo(Properties.Resources.msgErrReadingImageFromFile, true);
                                 Log.Error("Error {0} calling STDFUFILES_GetImageElement", err);
                             }
@@ -630,8 +630,8 @@ namespace FensaZa.Dfu
             }
             finally
             {
-                if (handle1.IsAllocated) handle1.Free();
-                if (handle2.IsAllocated) handle2.Free();
+                if (deviceDataHandle.IsAllocated) deviceDataHandle.Free();
+                if (fileDataHandle.IsAllocated) fileDataHandle.Free();
             }
             // Returns true on any mismatch or when nothing was compared. mismatch is kept apart
             // from diff because a later matching element sets diff back to false. With elements
@@ -652,14 +652,14 @@ namespace FensaZa.Dfu
                 IntPtr dfuFile;
                 ushort vid, pid, bcd;
                 byte nbTargets;
-                DfuNative.DfuFilesError error = DfuNative.STDFUFILES_OpenExistingDFUFile(dfuFileName, out dfuFile, out vid, out pid, out bcd, out nbTargets);
+                DfuNative.DfuFilesError error = DfuNative.STDFUFILES_OpenExistingDFUFile(fileName, out dfuFile, out vid, out pid, out bcd, out nbTargets);
                 if (error == DfuNative.DfuFilesError.NOERROR)
                 {
-                    string cah1 = string.Format("{0:X4}", vid);
-                    string cah2 = string.Format("{0:X4}", pid);
+                    string fileVid = string.Format("{0:X4}", vid);
+                    string filePid = string.Format("{0:X4}", pid);
                     // Compare vid and pid with the file compabaility
-                    if ((cah1 != VID) || (cah2 != PID))
-                        Log.Warning("VID/PID file ({0:X4}:{1:X4}) different from the device one ({2:X4}:{3:X4})", cah1, cah2, VID, PID);
+                    if ((fileVid != VID) || (filePid != PID))
+                        Log.Warning("VID/PID file ({0:X4}:{1:X4}) different from the device one ({2:X4}:{3:X4})", fileVid, filePid, VID, PID);
 
                     for (int i = 0; i < nbTargets; i++)
                     {
@@ -698,7 +698,7 @@ namespace FensaZa.Dfu
                 else
                 {
                     reportInfo(Properties.Resources.msgErrReadingFileProperties, true);
-                    Log.Error("Error {0} calling STDFUFILES_OpenExistingDFUFile ({1})", error, dfuFileName);
+                    Log.Error("Error {0} calling STDFUFILES_OpenExistingDFUFile ({1})", error, fileName);
                 }
             }
             catch (Exception ex)

@@ -321,11 +321,11 @@ namespace FensaZa.UsbDevice
             cmdBuf[0] = (byte)cmdBuf.Count;
 
             // Checksum
-            int crc = 0;
-            for (int i = 0; i < cmdBuf.Count; i++) crc += cmdBuf[i];
+            int checksum = 0;
+            for (int i = 0; i < cmdBuf.Count; i++) checksum += cmdBuf[i];
             // Only the low 8 bits of the sum are kept. For example, 03 + 10 + 00 gives checksum
             // 13.
-            cmdBuf.Add((byte)crc);
+            cmdBuf.Add((byte)checksum);
         }
 
         private static string getEnumDescription(Enum enm)

@@ -606,7 +606,7 @@ namespace FensaZa.UsbDevice
 
                             if (serial.IsOpen)
                             {
-                                bool idle = false;
+                                bool busy = false;
 
                                 // write to serial port
                                 if (cmds.Count > 0)
@@ -627,7 +627,7 @@ namespace FensaZa.UsbDevice
 
                                         // Marks the pass busy so the 10 ms sleep is skipped and
                                         // the reply is read at once.
-                                        idle = true;
+                                        busy = true;
                                         // Logged as a request. Only CmdReply parsing touches the
                                         // queue, so this never dequeues.
                                         handleTraceInfo(cmdBytes, CtrlTrace.TraceItem.TraceType.CmdRequest);
@@ -727,12 +727,12 @@ namespace FensaZa.UsbDevice
                                         handleTraceInfo(buffer, CtrlTrace.TraceItem.TraceType.CmdReply);
                                     }
 
-                                    idle = true;
+                                    busy = true;
                                 }
 
                                 checkCmdTimeOut();
 
-                                if (idle == false)
+                                if (busy == false)
                                 {
                                     Thread.Sleep(10);
                                 }
