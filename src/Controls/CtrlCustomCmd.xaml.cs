@@ -253,7 +253,7 @@ namespace FensaZa.Controls
                         }
                         else
                         {
-                            Log.Warning($"Device is not connected");
+                            Log.Warning("Device is not connected");
                         }
                     }
                 }

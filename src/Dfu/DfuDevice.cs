@@ -442,7 +442,6 @@ namespace FensaZa.Dfu
                         operationCode = 0;
                         if (ctx.ErrorCode != (uint)DfuNative.DfuPrtError.NOERROR)
                         {
-                            operationCode = 0;
                             stopTimer();
                             Log.Error("Error {0} in operation status context", ctx.ErrorCode);
                             if (ctx.Operation != (short)DfuNative.Operation.RETURN && EventResult != null)
@@ -716,7 +715,7 @@ namespace FensaZa.Dfu
         private void readFileProperties()
         {
             string errMsg;
-            Version version = new Version();
+            Version version;
             GetFileInfo(out version, out dfuFileName, out errMsg);
             if (!string.IsNullOrEmpty(errMsg))
                 reportInfo(errMsg, true);

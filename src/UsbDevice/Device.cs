@@ -307,8 +307,6 @@ namespace FensaZa.UsbDevice
         /// </summary>
         private string getExportFileName()
         {
-            string exportFileName;
-
             try
             {
                 // A null or empty path also fails this check and is reported as IllegalExportPath.
@@ -319,9 +317,7 @@ namespace FensaZa.UsbDevice
                 }
 
                 DirectoryInfo directoryInfo = new DirectoryInfo(pathRecord);
-                FileInfo[] files = null;
-
-                files = directoryInfo.GetFiles(string.Format("{0}*.{1}", filePrefix, fileExtRecord));
+                FileInfo[] files = directoryInfo.GetFiles(string.Format("{0}*.{1}", filePrefix, fileExtRecord));
 
                 int maxNbr = 0;
 
@@ -340,8 +336,7 @@ namespace FensaZa.UsbDevice
                     }
                 }
 
-                exportFileName = string.Format("{0}\\{1}{2}.{3}", pathRecord, filePrefix, maxNbr + 1, fileExtRecord);
-                return exportFileName;
+                return string.Format("{0}\\{1}{2}.{3}", pathRecord, filePrefix, maxNbr + 1, fileExtRecord);
             }
             catch (Exception ex)
             {
