@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;

@@ -1,9 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using FensaZa.Controls;
-using FensaZa.Properties;
 
 namespace FensaZa
 {

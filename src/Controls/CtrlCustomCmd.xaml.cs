@@ -6,9 +6,6 @@ namespace FensaZa.Controls
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Media;
-    using System.Windows.Shapes;
-    using System.IO;
-    using System.Xml.Serialization;
     using System.Text;
     using FensaZa.UsbDevice;
 

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
 
 using FensaZa.UsbDevice;
-using System.Diagnostics;
 using System.Windows.Threading;
 
 namespace FensaZa.Controls
