@@ -244,7 +244,7 @@ namespace FensaZa.UsbDevice
         private void stateChange(State state, string info)
         {
             // The event is raised only on an actual change, and before curState is updated. It
-            // runs on the device thread, so Windows Forms handlers must marshal to the UI thread.
+            // runs on the device thread, so WPF handlers must marshal to the UI thread.
             if (state != curState)
             {
                 Log.Info("StateChange: {0} -> {1}", curState, state);
