@@ -35,7 +35,7 @@ namespace FensaZa
                         // colors toward red or orange.
                         color.G = (byte)(color.G / 1.4f);
                         color.B = (byte)(color.B / 4.88f);
-                        trgb = (((uint)color.A) << 24) + (((uint)color.R) << 16) + (((uint)color.G) << 8) + (uint)color.B;
+                        trgb = (((uint)color.A) << 24) + (((uint)color.R) << 16) + (((uint)color.G) << 8) + color.B;
                         *pbuff = trgb;
                     }
                     pbuff++;
